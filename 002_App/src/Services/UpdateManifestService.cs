@@ -37,16 +37,16 @@ namespace App.Services
                 .Where(item => item.Delete == true) ?? Enumerable.Empty<IikoPlugin>();
         }
 
-        public IEnumerable<WindowsService> GetWindowsServicesToInstall(string organizationKey)
+        public IEnumerable<Clients.UpdateSystem.Models.WindowsService> GetWindowsServicesToInstall(string organizationKey)
         {
             return GetUpdateManifest(organizationKey)?.WindowsServices?
-                .Where(item => item.Delete == false) ?? Enumerable.Empty<WindowsService>();
+                .Where(item => item.Delete == false) ?? Enumerable.Empty<Clients.UpdateSystem.Models.WindowsService>();
         }
 
-        public IEnumerable<WindowsService> GetWindowsServicesToUninstall(string organizationKey)
+        public IEnumerable<Clients.UpdateSystem.Models.WindowsService> GetWindowsServicesToUninstall(string organizationKey)
         {
             return GetUpdateManifest(organizationKey)?.WindowsServices?
-                .Where(item => item.Delete == true) ?? Enumerable.Empty<WindowsService>();
+                .Where(item => item.Delete == true) ?? Enumerable.Empty<Clients.UpdateSystem.Models.WindowsService>();
         }
 
         /// <summary>

@@ -1,0 +1,11 @@
+namespace App.Interfaces
+{
+    public interface ICmdService
+    {
+        void Run(string command);
+
+        void RunInstallService(string path);
+
+        void RunUninstallService(string path);
+    }
+}

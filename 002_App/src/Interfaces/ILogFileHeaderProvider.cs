@@ -1,0 +1,7 @@
+namespace App.Interfaces
+{
+    public interface ILogFileHeaderProvider
+    {
+        string BuildHeader(string logFilePath);
+    }
+}

@@ -1,0 +1,7 @@
+namespace App.Interfaces
+{
+    public interface IZipArchiveService
+    {
+        void Unzip(string zipFilePath, string toPath);
+    }
+}

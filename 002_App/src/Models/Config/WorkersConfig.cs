@@ -1,0 +1,7 @@
+namespace App.Models.Config
+{
+    public class WorkersConfig
+    {
+        public static WorkersConfig Default => new WorkersConfig();
+    }
+}

@@ -1,0 +1,8 @@
+namespace App.Models
+{
+    public enum TerminalConnectMode
+    {
+        WithoutMq,
+        WithMq
+    }
+}
