@@ -30,6 +30,9 @@ namespace App.Tests
 
         public static readonly UpdaterPathService Paths = new UpdaterPathService(new DateTimeService());
 
+        // The program's folders, made as its start makes them.
+        static Fakes() => new UpdaterService(Paths, new CmdService(Log), Log).CreateAllNeedFolders();
+
         public static string ConfigFile => Path.Combine(Paths.RootFolderPath, "updater_config.json");
 
         /// <summary>An exe whose FileVersion is 1.0.0.0.</summary>
