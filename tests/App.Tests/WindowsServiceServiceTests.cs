@@ -20,14 +20,13 @@ namespace App.Tests
 
         public WindowsServiceServiceTests()
         {
-            var zip = Path.GetTempFileName();
-            File.Delete(zip);
-            using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+            using var zip = new MemoryStream();
+            using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
             {
                 archive.CreateEntryFromFile(Fakes.VersionedExe, "Service.exe");
             }
 
-            _server.Files["services/svc/1.0.0.0.zip"] = File.ReadAllBytes(zip);
+            _server.Files["services/svc/1.0.0.0.zip"] = zip.ToArray();
             _server.Set("services/svc/version", "1.0.0.0");
             var client = Fakes.NewComponentClient(_server.Url);
             _service = new WindowsServiceService(_pathService, new UpdateManifestService(client, _configurationService, Fakes.NewCache(), Fakes.Log),
