@@ -18,6 +18,18 @@ namespace App.Tests
         }
 
         [Fact]
+        public void ReadsTheManifestFromTheMainServerBeforeTheStandby()
+        {
+            using var server = new UpdateServer();
+            server.Set("main/organizations/org-main/update_manifest.json", "{\"services\": [{\"service_name\": \"Main\"}]}");
+            server.Set("standby/organizations/org-main/update_manifest.json", "{\"services\": [{\"service_name\": \"Stale\"}]}");
+
+            var response = Fakes.NewComponentClient(server.Url + "main/", server.Url + "standby/").GetUpdateManifest("org-main");
+
+            Assert.Equal("Main", response.Data.WindowsServices.Single().ServiceName);
+        }
+
+        [Fact]
         public void TakesTheVersionFromTheStandbyWhenTheMainServerFails()
         {
             using var server = new UpdateServer();

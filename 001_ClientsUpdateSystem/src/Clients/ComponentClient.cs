@@ -52,8 +52,12 @@ public class ComponentClient : BaseClient, IComponentClient
                 Method = Method.Get
             };
 
-            return StandbyRestClient.CachedExecute<UpdateManifest>(request, Logger, _appCache, TimeSpan.FromMinutes(10),
+            var response = RestClient.CachedExecute<UpdateManifest>(request, Logger, _appCache, TimeSpan.FromMinutes(10),
                 $"GetUpdateManifest-{organizationKey}");
+            if (response.StatusCode != HttpStatusCode.OK)
+                response = StandbyRestClient.CachedExecute<UpdateManifest>(request, Logger, _appCache, TimeSpan.FromMinutes(10),
+                    $"GetUpdateManifest-{organizationKey}");
+            return response;
         }
         catch (Exception ex)
         {
