@@ -21,9 +21,9 @@ namespace App.Services
         {
             using (var archive = ZipFile.OpenRead(zipFilePath))
             {
-                // Only the entry file name is used, not its folder within the archive, so files in
-                // subfolders of the target are not cleared.
-                archive.Entries.Select(i => new { oldFilePath = System.IO.Path.Combine(toPath, i.Name) })
+                // The entry's path within the archive is used, so files in subfolders of the target are
+                // cleared too.
+                archive.Entries.Select(i => new { oldFilePath = System.IO.Path.Combine(toPath, i.FullName) })
                     .Select(i => new { isExist = System.IO.File.Exists(i.oldFilePath), i.oldFilePath })
                     .Where(i => i.isExist).ToList().ForEach(i => System.IO.File.Delete(i.oldFilePath));
             }
