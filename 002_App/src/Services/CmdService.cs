@@ -25,7 +25,7 @@ namespace App.Services
 
         /// <summary>
         /// Runs the command in a hidden cmd shell fed through stdin, then sends exit so the shell
-        /// ends. Waits up to 120000 ms (2 min).
+        /// ends. Waits up to 120000 ms (2 min), then kills the shell.
         /// </summary>
         public void Run(string command)
         {
@@ -43,18 +43,27 @@ namespace App.Services
 
                     CreateNoWindow = true,
                     ErrorDialog = false,
-                    WindowStyle = ProcessWindowStyle.Hidden
+                    WindowStyle = ProcessWindowStyle.Hidden,
+
+                    // 866 is the OEM code page used for decoding cmd output.
+                    StandardOutputEncoding = Encoding.GetEncoding(866)
                 });
 
-            // 866 is the OEM code page used for decoding cmd output.
-            process.StartInfo.StandardOutputEncoding = Encoding.GetEncoding(866);
+            // The output is read as it comes, so the shell never blocks on a full pipe.
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
 
             process.StandardInput.WriteLine(command);
 
             process.StandardInput.WriteLine(ExitCommand);
 
-            process.WaitForExit(120000);
-            
+            if (!process.WaitForExit(120000))
+            {
+                process.Kill();
+                _logger.Warning("Cmd command timed out and was killed: {Command}.", command);
+                return;
+            }
+
             _logger.Information("Cmd command run: {Command} => {ExitCode}.", command, process.ExitCode);
 
             process.Close();
