@@ -24,7 +24,7 @@ namespace System.Management
         public object this[string propertyName] => _properties.TryGetValue(propertyName, out var value) ? value : null;
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private readonly List<ManagementObject> _objects;
 
@@ -36,6 +36,10 @@ namespace System.Management
         public int Count => _objects.Count;
 
         public IEnumerator GetEnumerator() => _objects.GetEnumerator();
+
+        public void Dispose()
+        {
+        }
 
         private static IEnumerable<ManagementObject> ReadProcesses()
         {
@@ -71,7 +75,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementClass
+    public class ManagementClass : IDisposable
     {
         private readonly string _path;
 
@@ -81,6 +85,10 @@ namespace System.Management
         }
 
         public ManagementObjectCollection GetInstances() => new ManagementObjectCollection(_path);
+
+        public void Dispose()
+        {
+        }
     }
 
     public class ManagementObjectSearcher

@@ -380,7 +380,7 @@ namespace App.Workers
                 var obj = JObject.FromObject(result);
                 return obj["message"]?.ToString();
             }
-            catch (Newtonsoft.Json.JsonException)
+            catch (Exception exception) when (exception is Newtonsoft.Json.JsonException || exception is ArgumentException)
             {
                 return result.ToString();
             }

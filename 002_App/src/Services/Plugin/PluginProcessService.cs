@@ -57,9 +57,9 @@ namespace App.Services.Plugin
         {
             try
             {
-                var managementObjectSearcher = new ManagementClass(Win32ProcessPath);
+                using var managementObjectSearcher = new ManagementClass(Win32ProcessPath);
 
-                var managementObjectCollection = managementObjectSearcher.GetInstances();
+                using var managementObjectCollection = managementObjectSearcher.GetInstances();
 
                 if (managementObjectCollection == null)
                 {
@@ -88,9 +88,9 @@ namespace App.Services.Plugin
         {
             try
             {
-                var managementObjectSearcher = new ManagementClass(Win32ProcessPath);
+                using var managementObjectSearcher = new ManagementClass(Win32ProcessPath);
 
-                var managementObjectCollection = managementObjectSearcher.GetInstances();
+                using var managementObjectCollection = managementObjectSearcher.GetInstances();
 
                 if (managementObjectCollection == null)
                 {

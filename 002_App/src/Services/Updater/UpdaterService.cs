@@ -92,7 +92,9 @@ namespace App.Services.Updater
 
             _cmdService.RunUninstallService(processModulePath);
 
-            Process.GetProcesses()
+            var processes = Process.GetProcesses();
+
+            processes
                 .Where(item => name.Contains(item.ProcessName))
                 .Where(item =>
                 {
@@ -116,9 +118,14 @@ namespace App.Services.Updater
                     }
                     catch (Exception exception)
                     {
-                        _logger.Error(exception, "Failed to kill process for executable {Process}: {ErrorMessage}", item.MainModule.FileName, exception.Message);
+                        _logger.Error(exception, "Failed to kill process for executable {Process}: {ErrorMessage}", processModulePath, exception.Message);
                     }
                 });
+
+            foreach (var process in processes)
+            {
+                process.Dispose();
+            }
 
             if (File.Exists(processModulePath))
             {
